@@ -490,7 +490,7 @@ new CountryPhone(
 "The Former Yugoslav Republic of Macedonia"
 )
 },
-new CountryPhone("3", "Vatican City State")
+new CountryPhone("3", "Italy")
 },
 new Object[]
 {

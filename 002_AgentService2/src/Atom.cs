@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
+using System.Threading;
 using AgentCommon;
 
 namespace AgentService2
@@ -134,6 +135,31 @@ namespace AgentService2
             var list = coll.ToList();
             list.Remove(item);
             return list.AsReadOnly();
+        }
+    }
+
+    /// <summary>
+    /// Holds a reference that is replaced only by Swap, which retries until its compare-exchange
+    /// wins, so fn may run more than once and must not change the value it is handed.
+    /// </summary>
+    public sealed class Atom<T> where T : class
+    {
+        private T value;
+
+        public Atom(T initial)
+        {
+            value = initial;
+        }
+
+        public T Swap<TArg>(Func<T, TArg, T> fn, TArg arg)
+        {
+            while (true)
+            {
+                var current = Volatile.Read(ref value);
+                var next = fn(current, arg);
+                if (Interlocked.CompareExchange(ref value, next, current) == current)
+                    return next;
+            }
         }
     }
 }
