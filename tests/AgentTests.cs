@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Net;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using AgentService2;
 using Microsoft.Win32;
@@ -122,30 +125,39 @@ namespace AgentTests
         }
     }
 
-    public class AgentProgramTests
+    [Collection("Agent")]
+    public class AgentProgramTests : IDisposable
     {
+        readonly TestServer server;
+
         public AgentProgramTests()
         {
             TestAgent.Init();
+            server = TestAgent.Server;
+            server.Reset();
+        }
+
+        public void Dispose()
+        {
+            server.Reset();
         }
 
         [Fact]
         public void SetCredentialsStoresTheGuidUserAndPasswordHash()
         {
-            const string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Cydetro\Agent";
-            var guid = (string)Registry.GetValue(key, "AgentGuid", null);
+            var guid = (string)Registry.GetValue(TestAgent.AgentKey, "AgentGuid", null);
 
             TestAgent.SetCredentials("only one");
 
             Assert.True(Guid.TryParse(guid, out _));
-            Assert.Equal(guid, Registry.GetValue(key, "AgentGuid", null));
-            Assert.Equal(TestAgent.User, Registry.GetValue(key, "username", null));
+            Assert.Equal(guid, Registry.GetValue(TestAgent.AgentKey, "AgentGuid", null));
+            Assert.Equal(TestAgent.User, Registry.GetValue(TestAgent.AgentKey, "username", null));
             var hash = Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("011 pass")));
-            Assert.Equal(hash, Registry.GetValue(key, "password", null));
+            Assert.Equal(hash, Registry.GetValue(TestAgent.AgentKey, "password", null));
         }
 
         [Fact]
-        public void DiagnosticsReportTheFailureOfEachCheck()
+        public void DiagnosticsReadOKAgainstTheBackEnd()
         {
             var report = AgentDiagnostics.RunDiagnostics();
             var stream = new MemoryStream();
@@ -153,10 +165,99 @@ namespace AgentTests
             var json = Encoding.UTF8.GetString(stream.ToArray());
 
             Assert.Contains("\"agentGuid\":\"" + Program.AgentGuid + "\"", json);
-            Assert.Contains("ServiceAgent v", json);
-            Assert.NotEqual(AgentDiagnostics.OK, report.taskEndpoint);
-            Assert.Contains("Connect", report.taskEndpoint);
-            Assert.Contains("Connect", report.blobStorage);
+            Assert.Contains("\"blobStorage\":\"OK\"", json);
+            Assert.Contains("\"taskEndpoint\":\"OK\"", json);
+            Assert.Contains(server.Requests, r => r.StartsWith("GET /REST/Agents/" + Program.AgentGuid + "/Tasks/0"));
+            Assert.Contains(server.Requests, r => r.StartsWith("PUT /agentlogs/" + Program.AgentGuid + "/diagtest?sig="));
+        }
+
+        [Fact]
+        public void DiagnosticsReportTheFailureOfEachCheck()
+        {
+            server.Answer = (request, body) => (403, "text/plain", "");
+
+            var report = AgentDiagnostics.RunDiagnostics();
+
+            Assert.Contains("403", report.taskEndpoint);
+            Assert.Contains("403", report.blobStorage);
+        }
+
+        [Fact]
+        public void APolledRestartTaskEndsTheAgentWithCode100()
+        {
+            var sent = 0;
+            server.Answer = (request, body) =>
+                request.StartsWith("GET /notify") ? (200, "text/plain", Interlocked.Exchange(ref sent, 1) == 0 ? "checkfortasks" : "") :
+                request.EndsWith("/Tasks/next") ? (200, "application/xml", "<task id=\"5\" name=\"restart\"><script>Restart</script><parameters/></task>") :
+                (200, "text/plain", "");
+
+            Assert.Equal(100, TestAgent.RunAgent("debug"));
+            Assert.Contains(server.Requests, r => r.StartsWith("GET /REST/Agents/" + Program.AgentGuid + "/Tasks/next"));
+        }
+
+        [Fact]
+        public void AnUnknownScriptTaskIsMarkedFailed()
+        {
+            var handedOut = 0;
+            server.Answer = (request, body) =>
+                request.EndsWith("/Tasks/next") && Interlocked.Exchange(ref handedOut, 1) == 0
+                    ? (200, "application/xml", "<task id=\"7\" name=\"x\"><script>Nothing</script><parameters>p</parameters></task>")
+                    : (200, "text/plain", "");
+
+            TestAgent.Call("CheckTimerCallback", (object)null);
+
+            Assert.Contains("POST /REST/Agents/" + Program.AgentGuid + "/Tasks/7 status=failed", server.Requests);
+        }
+
+        [Fact]
+        public void AForbiddenTaskCheckSlowsTheCheckTimer()
+        {
+            server.Answer = (request, body) => (403, "text/plain", "");
+            var ticks = 0;
+            var field = typeof(Program).GetField("TaskCheckTimer", BindingFlags.NonPublic | BindingFlags.Static);
+            using (var timer = new Timer(_ => Interlocked.Increment(ref ticks), null, 0, 20))
+            {
+                field.SetValue(null, timer);
+                try
+                {
+                    Assert.Throws<WebException>(() => TestAgent.Call("GetAgentTask", "next"));
+                    var before = Volatile.Read(ref ticks);
+                    Thread.Sleep(300);
+                    Assert.InRange(Volatile.Read(ref ticks), before, before + 1);
+                }
+                finally
+                {
+                    field.SetValue(null, null);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheEventStreamDispatchesDataLinesAndSkipsComments()
+        {
+            server.Answer = (request, body) => request.StartsWith("GET /events")
+                ? (200, "text/event-stream", ": runtask:22\n\ndata: runtask:21\n\nevent: x\ndata:checkfortasks\n\n")
+                : (200, "text/plain", "");
+
+            TestAgent.Call("ReadEventStream", WebRequest.Create("http://127.0.0.1:" + server.Port + "/events").GetResponse());
+
+            Assert.True(server.WaitFor(r => r.Contains("/Tasks/21 ")));
+            Assert.True(server.WaitFor(r => r.Contains("/Tasks/next ")));
+            Assert.DoesNotContain(server.Requests, r => r.Contains("/Tasks/22"));
+        }
+
+        [Fact]
+        public void AStorageSignatureIsReusedUntil15MinutesBeforeItExpires()
+        {
+            var tokens = 0;
+            server.Answer = (request, body) => (200, "application/json",
+                "{\"Signature\":\"?sig=" + Interlocked.Increment(ref tokens) + "\",\"Duration\":\"" + (body.Contains("short") ? "PT14M" : "PT16M") + "\"}");
+
+            Assert.Equal("?sig=1", TestAgent.Call("GetStorageAccessSignature", "long"));
+            Assert.Equal("?sig=1", TestAgent.Call("GetStorageAccessSignature", "long"));
+            Assert.Equal("?sig=2", TestAgent.Call("GetStorageAccessSignature", "short"));
+            Assert.Equal("?sig=3", TestAgent.Call("GetStorageAccessSignature", "short"));
+            Assert.Contains("POST /REST/Agents/" + Program.AgentGuid + "/StorageAccessTokens {\"Container\":\"short\"}", server.Requests);
         }
 
         [Fact]

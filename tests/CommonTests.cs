@@ -289,7 +289,7 @@ namespace AgentTests
         {
             TestAgent.Init();
 
-            Assert.Equal("http://127.0.0.1:1/REST", CommonUtil.RESTEndpoint);
+            Assert.Equal("http://127.0.0.1:" + TestAgent.Server.Port + "/REST", CommonUtil.RESTEndpoint);
             Assert.True(Guid.TryParse(CommonUtil.AgentGuid, out _));
             Assert.Equal(TestAgent.User + ":" + CommonUtil.GetRegistryString("password"), CommonUtil.GetCredentials());
         }
