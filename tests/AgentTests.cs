@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -9,6 +10,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using AgentService2;
 using Microsoft.Win32;
 using Xunit;
@@ -258,6 +260,49 @@ namespace AgentTests
             Assert.Equal("?sig=2", TestAgent.Call("GetStorageAccessSignature", "short"));
             Assert.Equal("?sig=3", TestAgent.Call("GetStorageAccessSignature", "short"));
             Assert.Contains("POST /REST/Agents/" + Program.AgentGuid + "/StorageAccessTokens {\"Container\":\"short\"}", server.Requests);
+        }
+
+        [Fact]
+        public void APluginTaskRunsItsModuleWithTheTasksEnvironmentAndExitCodeDecides()
+        {
+            Program.DataFolder = Path.Combine(TestAgent.Folder, "data");
+            var module = Path.Combine(Program.DataFolder, "Modules", "Cydetro.TestPlugin-1.0", "Cydetro.TestPlugin-1.0.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(module));
+            File.WriteAllText(module, "#!/bin/sh\n{ echo \"$* $TaskId $ConnectionInfo $AgentDataSignature\"; cat; } > \"$0.$TaskId\"\necho debuglogurlescape relayed%20line\nexit \"$1\"\n");
+            Process.Start("chmod", "+x \"" + module + "\"").WaitForExit();
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Program.traceSource.Listeners.Add(listener);
+            Program.traceSource.Switch.Level = SourceLevels.Information;
+            try
+            {
+                foreach (var exitCode in new[] { "0", "3" })
+                {
+                    var task = new XmlDocument();
+                    task.LoadXml("<task id=\"4" + exitCode + "\" name=\"p\"><connection plugin=\"Cydetro.TestPlugin-1.0\" pluginClass=\"TestClass\">conn</connection><datasource id=\"" + exitCode + "\">line1\nline2</datasource></task>");
+                    TestAgent.Call("RunTask", task);
+                }
+            }
+            finally
+            {
+                Program.traceSource.Listeners.Remove(listener);
+            }
+
+            Assert.Equal("0 TestClass 40 conn ?sig=1\nline1\nline2", File.ReadAllText(module + ".40"));
+            Assert.Contains("POST /REST/Agents/" + Program.AgentGuid + "/Tasks/40 status=complete", server.Requests);
+            Assert.Contains("POST /REST/Agents/" + Program.AgentGuid + "/Tasks/43 status=failed", server.Requests);
+            Assert.Contains("relayed line", log.ToString());
+        }
+
+        [Fact]
+        public void APluginModuleOutsideTheModulesFolderIsRefused()
+        {
+            Program.DataFolder = Path.Combine(TestAgent.Folder, "data");
+            var task = new XmlDocument();
+            task.LoadXml("<task id=\"44\" name=\"p\"><connection plugin=\"../Cydetro.TestPlugin-1.0\" pluginClass=\"C\"></connection><datasource id=\"0\"></datasource></task>");
+
+            Assert.Throws<ArgumentException>(() => TestAgent.Call("RunTask", task));
+            Assert.DoesNotContain(server.Requests, r => r.Contains("/Tasks/44"));
         }
 
         [Fact]
