@@ -102,13 +102,18 @@ namespace AgentTests
     public class ComponentManagerTests
     {
         [Fact]
-        public void FindsTheScriptByNameIgnoringCaseAndCreatesItOnce()
+        public void FindsTheScriptByNameIgnoringCaseCreatesItOnceAndForgetsItOnDispose()
         {
             var script = ComponentManager<IAgentScript>.Find("restart");
 
             Assert.IsType<AgentScriptRestart>(script);
             Assert.Same(script, ComponentManager<IAgentScript>.Find("Restart"));
             Assert.Contains(script, ComponentManager<IAgentScript>.AllCreated);
+
+            ComponentManager<IAgentScript>.DisposeInstance();
+
+            Assert.Empty(ComponentManager<IAgentScript>.AllCreated);
+            Assert.NotSame(script, ComponentManager<IAgentScript>.Find("Restart"));
         }
 
         [Fact]
@@ -116,14 +121,6 @@ namespace AgentTests
         {
             Assert.Throws<ArgumentException>(() => ComponentManager<IAgentScript>.Find("Nothing"));
             Assert.Throws<ArgumentException>(() => ComponentManager<IServiceModule>.Find("Restart"));
-        }
-
-        [Fact]
-        public void DisposeInstanceDisposesAndForgets()
-        {
-            ComponentManager<IServiceModule>.DisposeInstance();
-
-            Assert.Empty(ComponentManager<IServiceModule>.AllCreated);
         }
     }
 

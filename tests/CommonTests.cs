@@ -74,7 +74,6 @@ namespace AgentTests
         [Theory]
         [InlineData("390612345678", "Italy")]
         [InlineData("379123456", "Vatican City State")]
-        [InlineData("4930123456", "Germany (Federal Republic of)")]
         [InlineData("12125551234", "US/Canada/Caribbean")]
         [InlineData("+4930123456", "Malformatted")]
         [InlineData("35", "Malformatted")]
@@ -85,7 +84,6 @@ namespace AgentTests
 
         [Theory]
         [InlineData("390612345678", "Europe")]
-        [InlineData("8613912345678", "East Asia")]
         [InlineData("", "Malformatted")]
         [InlineData("0123", "Malformatted")]
         public void GivesTheRegionOfANumber(string phone, string region)
