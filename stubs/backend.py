@@ -15,6 +15,7 @@ import argparse
 import base64
 import hashlib
 import http.server
+import json
 import os
 import queue
 import re
@@ -118,16 +119,17 @@ def handler_for(backend):
             elif url.path == '/control/notifications':
                 backend.notifications.put(body.strip())
                 self.answer(200, 'queued notification %s\n' % body.strip())
-            elif tasks and self.authorized():
+            elif not (tasks or tokens):
+                self.answer(404, 'Not found')
+            elif not self.authorized():
+                return
+            elif tasks:
                 status = urllib.parse.parse_qs(body).get('status', [''])[0]
                 print('task %s of agent %s: %s' % (tasks.group(2), tasks.group(1), status), flush=True)
                 self.answer(200)
-            elif tokens and self.authorized():
-                container = re.search(r'"Container"\s*:\s*"([^"]*)"', body).group(1)
-                signature = backend.issue_signature(container)
+            else:
+                signature = backend.issue_signature(json.loads(body)['Container'])
                 self.answer(200, '{"Signature":"%s","Duration":"PT1H"}' % signature, 'application/json')
-            elif not (tasks or tokens):
-                self.answer(404, 'Not found')
 
         def notify(self):
             if 'text/event-stream' in (self.headers.get('Accept') or '') and not backend.args.plain:
