@@ -303,6 +303,67 @@ namespace AgentTests
         }
 
         [Fact]
+        public void PerformanceStatsAreLoggedWhileTasksComeAndGo()
+        {
+            var tasks = (Dictionary<string, Process>)typeof(Program).GetField("TaskTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var limit = typeof(Program).GetField("maxMemoryUsage", BindingFlags.NonPublic | BindingFlags.Static);
+            var current = Process.GetCurrentProcess();
+            var done = false;
+            var churn = new Thread(() => { while (!Volatile.Read(ref done)) { lock (tasks) { tasks.Remove("t"); tasks["t"] = current; } Thread.Sleep(1); } });
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Program.traceSource.Listeners.Add(listener);
+            Program.traceSource.Switch.Level = SourceLevels.Information;
+            limit.SetValue(null, long.MaxValue);
+            churn.Start();
+            try
+            {
+                for (var i = 0; i < 5; i++)
+                    TestAgent.Call("LogPerformanceStatsCallback", (object)null);
+            }
+            finally
+            {
+                Volatile.Write(ref done, true);
+                churn.Join();
+                lock (tasks) { tasks.Remove("t"); }
+                limit.SetValue(null, 256L * 1024 * 1024);
+                Program.traceSource.Listeners.Remove(listener);
+            }
+
+            Assert.Contains("Memory usage for [" + current.Id + "]", log.ToString());
+            Assert.Contains("CPU usage for [" + current.Id + "]", log.ToString());
+        }
+
+        [Fact]
+        public void ARecreatedPluginServiceIsToldToShutDownAndItsExitLeavesTheNewOne()
+        {
+            Program.DataFolder = Path.Combine(TestAgent.Folder, "data");
+            foreach (var name in new[] { "Cydetro.OldPlugin-1.0", "Cydetro.NewPlugin-1.0" })
+            {
+                var module = Path.Combine(Program.DataFolder, "Modules", name, name + ".exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(module));
+                File.WriteAllText(module, "#!/bin/sh\nread m; echo \"$m\" > \"$0.in\"\n");
+                Process.Start("chmod", "+x \"" + module + "\"").WaitForExit();
+            }
+            var table = (System.Collections.Concurrent.ConcurrentDictionary<string, PluginServiceProcess>)typeof(Program).GetField("PluginServiceTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Program.running = true;
+            try
+            {
+                Program.RunPluginService("svc", "Cydetro.OldPlugin-1.0");
+                Program.RunPluginService("svc", "Cydetro.NewPlugin-1.0");
+                Thread.Sleep(1000);
+
+                Assert.Contains("shutdown", File.ReadAllText(Path.Combine(Program.DataFolder, "Modules", "Cydetro.OldPlugin-1.0", "Cydetro.OldPlugin-1.0.exe.in")));
+                Assert.True(table.TryGetValue("svc", out var plugin) && plugin.Plugin == "Cydetro.NewPlugin-1.0" && plugin.IsRunning);
+            }
+            finally
+            {
+                Program.running = false;
+                TestAgent.Call("TerminatePluginServices");
+            }
+        }
+
+        [Fact]
         public void AgentScriptRestartEndsTheAgentWithCode100()
         {
             Assert.Equal(100, TestAgent.RunAgent("agentscript Restart"));

@@ -594,10 +594,13 @@ namespace AgentService2
                 handledProcesses.Add(process.Id);
             }
 
-            foreach (var process in TaskTable.Values)
+            lock (TaskTable)
             {
-                LogPerformanceStats(process, false);
-                handledProcesses.Add(process.Id);
+                foreach (var process in TaskTable.Values)
+                {
+                    LogPerformanceStats(process, false);
+                    handledProcesses.Add(process.Id);
+                }
             }
 
             // for clean up processUsageTimings
@@ -1112,10 +1115,12 @@ namespace AgentService2
             }
         }
 
-        private static void ProcessExitHandler(string pluginId)
+        private static void ProcessExitHandler(string pluginId, Process exited)
         {
             PluginServiceProcess plugin;
-            if (PluginServiceTable.TryRemove(pluginId, out plugin))
+            // Only the entry of the process that exited; a replacement may already stand under its id
+            if (PluginServiceTable.TryGetValue(pluginId, out plugin) && plugin.Process == exited
+                && ((ICollection<KeyValuePair<string, PluginServiceProcess>>)PluginServiceTable).Remove(new KeyValuePair<string, PluginServiceProcess>(pluginId, plugin)))
             {
                 try
                 {
@@ -1161,11 +1166,11 @@ namespace AgentService2
 
             process.EnableRaisingEvents = true;
             process.OutputDataReceived += (s, e) => ProcessOutputReceivedHandler(pluginId, e);
-            process.Exited += (s, e) => ProcessExitHandler(pluginId);
+            process.Exited += (s, e) => ProcessExitHandler(pluginId, process);
 
             // Kill an existing process
             PluginServiceProcess old;
-            if (PluginServiceTable.TryRemove(pluginId, out old))
+            if (PluginServiceTable.TryGetValue(pluginId, out old))
             {
                 DebugLog(string.Format("Forcing shutdown of existing Plugin Process {0} [{1}]", old.Name, old.ProcessId));
                 WriteToPluginService(pluginId, "shutdown");
