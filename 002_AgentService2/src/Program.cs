@@ -147,7 +147,7 @@ namespace AgentService2
             get { return "https://" + CydetroStorageUrl + "/"; }
         }
 
-        private static readonly Dictionary<string, StorageAccessSignature> storageAccessSignatures = new Dictionary<string, StorageAccessSignature>();
+        private static readonly ConcurrentDictionary<string, StorageAccessSignature> storageAccessSignatures = new ConcurrentDictionary<string, StorageAccessSignature>();
 
         sealed class StorageAccessSignature
         {
@@ -444,7 +444,7 @@ namespace AgentService2
                 while (line != null)
                 {
                     var data = new StringBuilder();
-                    while (line != String.Empty)
+                    while (!String.IsNullOrEmpty(line))
                     {
                         if (line.StartsWith("data:"))
                         {
@@ -876,6 +876,7 @@ namespace AgentService2
                     TaskCheckTimer.Change(1200000, 30000);
                 }
 
+                ex.Response?.Close();
                 throw;
             }
 
