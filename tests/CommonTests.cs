@@ -222,7 +222,7 @@ namespace AgentTests
             Assert.True(CommonUtil.IsEmailAddress("a.b@example.com"));
             Assert.False(CommonUtil.IsEmailAddress("not an address"));
             Assert.False(CommonUtil.IsEmailAddress(null));
-            Assert.True(CommonUtil.IsIPAddress("host 10.1.2.3"));
+            Assert.True(CommonUtil.IsIPAddress("10.1.2.3"));
             Assert.False(CommonUtil.IsIPAddress("10.1.2"));
         }
 

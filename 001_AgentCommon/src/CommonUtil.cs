@@ -66,7 +66,7 @@ namespace AgentCommon
         {
             if (string.IsNullOrEmpty(str)) return false;
 
-            Regex regex = new Regex(@"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}\b");
+            Regex regex = new Regex(@"^((25[0-5]|2[0-4]\d|[01]?\d?\d)\.){3}(25[0-5]|2[0-4]\d|[01]?\d?\d)$");
             return regex.IsMatch(str);
         }
 
