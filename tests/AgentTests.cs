@@ -307,6 +307,7 @@ namespace AgentTests
         {
             var tasks = (Dictionary<string, Process>)typeof(Program).GetField("TaskTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var limit = typeof(Program).GetField("maxMemoryUsage", BindingFlags.NonPublic | BindingFlags.Static);
+            var setLimit = limit.GetValue(null);
             var current = Process.GetCurrentProcess();
             var done = false;
             var churn = new Thread(() => { while (!Volatile.Read(ref done)) { lock (tasks) { tasks.Remove("t"); tasks["t"] = current; } Thread.Sleep(1); } });
@@ -326,7 +327,7 @@ namespace AgentTests
                 Volatile.Write(ref done, true);
                 churn.Join();
                 lock (tasks) { tasks.Remove("t"); }
-                limit.SetValue(null, 256L * 1024 * 1024);
+                limit.SetValue(null, setLimit);
                 Program.traceSource.Listeners.Remove(listener);
             }
 
