@@ -336,7 +336,7 @@ namespace AgentService2
         public static void Shutdown()
         {
             running = false;
-            var changer = new Timer(_ => Environment.Exit(100), null, 45000, Timeout.Infinite);
+            var watchdog = new Timer(_ => Environment.Exit(100), null, 45000, Timeout.Infinite);
 
             DebugLog("Shutdown requested -- shutting down modules");
             ShutdownModules();
@@ -350,7 +350,7 @@ namespace AgentService2
             TerminatePluginServices();
             DebugLog("Shutdown complete");
             Thread.CurrentThread.Join(TimeSpan.FromSeconds(3));
-            changer.Change(15000, Timeout.Infinite);
+            watchdog.Change(15000, Timeout.Infinite);
         }
 
         private static string NotificationURL
@@ -1359,7 +1359,7 @@ namespace AgentService2
             }
         }
 
-        public static void UploadBlob(string container, string uri, Stream data, string contentType, System.Collections.Generic.IDictionary<string, string> metadata = null, string ifNoneMatchHeader = null)
+        public static void UploadBlob(string container, string uri, Stream data, string contentType, IDictionary<string, string> metadata = null, string ifNoneMatchHeader = null)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BlobEndpoint + container + "/" + uri + GetStorageAccessSignature(container));
             request.Proxy = GetConfiguredProxy() ?? request.Proxy;
@@ -1399,7 +1399,7 @@ namespace AgentService2
             }
         }
 
-        public static string UploadFileToTmpFile(string url)
+        public static string DownloadFileToTmpFile(string url)
         {
             string tempFilePath = Path.GetTempFileName();
             using (WebClient wc = new WebClient())
