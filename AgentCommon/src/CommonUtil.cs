@@ -42,7 +42,7 @@ namespace AgentCommon
         /// </summary>
         public static DateTime ParseSerializedTime(this string str)
         {
-            return DateTime.ParseExact(str, "o", System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+            return DateTime.ParseExact(str, "o", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
         }
 
         public static bool IsEmailAddress(string str)
@@ -51,7 +51,7 @@ namespace AgentCommon
 
             try
             {
-                MailAddress m = new MailAddress(str);
+                new MailAddress(str);
 
                 return true;
             }
@@ -135,7 +135,7 @@ namespace AgentCommon
 
             // Divides by 1024 while the value is at least a million, stopping at GB. For example,
             // 5,000,000 gives "4,882KB".
-            while (bytes >= 1000000 && i < 3)
+            while (bytes >= 1000000 && i < units.Length - 1)
             {
                 bytes = bytes >> 10;
                 i++;

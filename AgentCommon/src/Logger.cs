@@ -2,7 +2,7 @@ using System;
 
 namespace AgentCommon {
     /// <summary>
-    /// RudimentLogger to be used in environments that produce output that is collected and written to disk.
+    /// Rudimentary logger to be used in environments that produce output that is collected and written to disk.
 	/// Such as Amazon Lambda, or an Azure worker.
     /// </summary>
     public class Logger : ILog

@@ -46,7 +46,7 @@ namespace AgentCommon
             var match = entry as CountryPhone;
             // Digits after the code are ignored, so "4420…" stops at the United Kingdom entry
             // after two digits.
-            if (match != null) return (CountryPhone)match;
+            if (match != null) return match;
 
             return FindMatch(phone, depth + 1, (object[])entry);
         }

@@ -42,16 +42,14 @@ namespace AgentService2
         /// </summary>
         public static FindCallsRequest DeserializeJson(string json)
         {
-            FindCallsRequest obj = null;
             var ser = new DataContractJsonSerializer(typeof(FindCallsRequest));
             // DataContractJsonSerializer reads bytes, so the string is encoded as UTF-8 first; a
             // null json throws here.
             var bytes = Encoding.UTF8.GetBytes(json);
             using (var mem = new MemoryStream(bytes))
             {
-                obj = (FindCallsRequest)ser.ReadObject(mem);
+                return (FindCallsRequest)ser.ReadObject(mem);
             }
-            return obj;
         }
     }
 }

@@ -44,10 +44,8 @@ namespace AgentService2
         /// </summary>
         public static FindCallsResponse DeserializeJson(Stream stream)
         {
-            FindCallsResponse obj = null;
             var ser = new DataContractJsonSerializer(typeof(FindCallsResponse));
-            obj = (FindCallsResponse)ser.ReadObject(stream);
-            return obj;
+            return (FindCallsResponse)ser.ReadObject(stream);
         }
     }
 
